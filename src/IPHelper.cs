@@ -189,7 +189,7 @@ namespace UPnPSniffer
                 IPEndPoint localEP = new IPEndPoint(IPAddress.Broadcast, 9);
                 Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, 1);
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, new LingerOption(false, 0));
                 // Binding to a given local address picks which interface sends the broadcast;
                 // IPAddress.Any leaves the choice to the system.
                 socket.Bind(new IPEndPoint(localInterface, 0));
