@@ -187,7 +187,7 @@ namespace UPnPSniffer
                 // Sent to the limited broadcast address on UDP port 9, so the sleeping host needs
                 // no IP configuration to receive it.
                 IPEndPoint localEP = new IPEndPoint(IPAddress.Broadcast, 9);
-                Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                using Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, new LingerOption(false, 0));
                 // Binding to a given local address picks which interface sends the broadcast;
