@@ -14,7 +14,7 @@ namespace UPnPSniffer
     /// 实现MAC查询
     /// 实现网络唤醒
     /// </summary>
-    public sealed class IPHelper // class
+    public sealed class IPHelper
     {
         #region Internal classes
 
