@@ -118,19 +118,19 @@ namespace UPnPSniffer
 
             // 如果目标计算机不在一个网段内
             // 将得到localInterface的IP地址
-            int[] ai2 = new int[2];
-            int numArray2 = 6;
+            int[] macBuffer = new int[2];
+            int macLength = 6;
             try
             {
-                // SendARP fills ai2 as two ints (8 bytes) and sets numArray2 to the bytes written;
-                // passing 6 asks for a six-byte hardware address.
-                if (SendARP((uint)addr.Address, (uint)localInterface.Address, ai2, ref numArray2) == 0)
+                // SendARP fills macBuffer as two ints (8 bytes) and sets macLength to the bytes
+                // written; passing 6 asks for a six-byte hardware address.
+                if (SendARP((uint)addr.Address, (uint)localInterface.Address, macBuffer, ref macLength) == 0)
                 {
-                    // BitConverter uses machine byte order; on little-endian Windows the first
-                    // four bytes of ai2[0] come out in wire order, then two bytes from ai2[1].
-                    byte[] temp = BitConverter.GetBytes(ai2[0]);
+                    // BitConverter uses machine byte order; on little-endian Windows the first four
+                    // bytes of macBuffer[0] come out in wire order, then two bytes from macBuffer[1].
+                    byte[] temp = BitConverter.GetBytes(macBuffer[0]);
                     Array.Copy(temp, 0, mac, 0, 4);
-                    temp = BitConverter.GetBytes(ai2[1]);
+                    temp = BitConverter.GetBytes(macBuffer[1]);
                     Array.Copy(temp, 0, mac, 4, 2);
                     return mac;
                 }
