@@ -128,10 +128,8 @@ namespace UPnPSniffer
                 {
                     // BitConverter uses machine byte order; on little-endian Windows the first four
                     // bytes of macBuffer[0] come out in wire order, then two bytes from macBuffer[1].
-                    byte[] temp = BitConverter.GetBytes(macBuffer[0]);
-                    Array.Copy(temp, 0, mac, 0, 4);
-                    temp = BitConverter.GetBytes(macBuffer[1]);
-                    Array.Copy(temp, 0, mac, 4, 2);
+                    Array.Copy(BitConverter.GetBytes(macBuffer[0]), 0, mac, 0, 4);
+                    Array.Copy(BitConverter.GetBytes(macBuffer[1]), 0, mac, 4, 2);
                     return mac;
                 }
             }
