@@ -184,7 +184,7 @@ namespace UPnPSniffer
                     return false;
                 // Sent to the limited broadcast address on UDP port 9, so the sleeping host needs
                 // no IP configuration to receive it.
-                IPEndPoint localEP = new IPEndPoint(IPAddress.Broadcast, 9);
+                IPEndPoint broadcastEP = new IPEndPoint(IPAddress.Broadcast, 9);
                 using Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, new LingerOption(false, 0));
@@ -198,7 +198,7 @@ namespace UPnPSniffer
                     packet[i] = 255;
                 for (int j = 0; j < 16; j++)
                     Array.Copy(MacAddress, 0, packet, (j + 1) * 6, 6);
-                socket.SendTo(packet, 0, packet.Length, SocketFlags.None, localEP);
+                socket.SendTo(packet, 0, packet.Length, SocketFlags.None, broadcastEP);
                 socket.Close();
                 return true;
             }
